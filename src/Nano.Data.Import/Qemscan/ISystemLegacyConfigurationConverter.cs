@@ -1,0 +1,10 @@
+using System;
+using Fei.Applications.NanoMineral.BasicTypes;
+
+namespace Nano.Data.Import.Qemscan
+{
+    public interface ISystemLegacyConfigurationConverter
+    {
+        Tuple<IEdsSystemCalibration, ISemConfiguration> ConvertLegacyQemscanXrayCalibration(ISystemLegacyConfiguration legacyCalibration, ISemConfiguration semConfiguration);
+    }
+}

@@ -1,0 +1,93 @@
+using Rendario.Applications.NanoMineral.BasicTypes;
+using Rendario.Applications.NanoMineral.BasicTypes.Classification;
+using Rendario.Applications.NanoMineral.BasicTypes.QemScan;
+using Rendario.Applications.NanoMineral.Database;
+using Rendario.Applications.NanoMineral.ProcessingTypes;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Nano.Data.Import.Qemscan
+{
+    public class NxdQemscanDataImporter : IDataImporter
+    {
+        private readonly QemScanDataSource _qemscanDataSource;
+        private readonly NewQemScanMeasurementData _qemscanMeasurementData;
+
+        public string Filename { get; }
+
+        public string ParserError { get; }
+
+        public NxdQemscanDataImporter(QemScanDataSource qemscanDataSource, ISystemLegacyConfigurationConverter legacyCalibrationConverter, IParticulationRunner particulationRunner, Func<IXrayIO> xrayIOFactory, IFileSystem fileSystem)
+        {
+            _qemscanDataSource = qemscanDataSource;
+            Filename = _qemscanDataSource.NxdFileName;
+            _qemscanMeasurementData = new NewQemScanMeasurementData(_qemscanDataSource, xrayIOFactory, legacyCalibrationConverter, particulationRunner, fileSystem);
+            CanImportData = _qemscanMeasurementData.VerifyFilesExistAndHaveValidData(out var message);
+            ParserError = message;
+        }
+
+        public bool CanImportData { get; }
+
+        public async Task<bool> ImportData(IXRayDbContextFactory dbConnectionFactory, IResultImagesBuilderFactory imageUpdaterFactory, IProgressDisplay progressDisplay, ManualResetEvent cancel, IMessageDisplayer uiManager)
+        {
+            if (!CanImportData)
+            {
+                throw new QemscanImportException("Cannot import this data");
+            }
+
+            var compoundProgressDisplay = new CompoundProgressDisplayFactory(5, progressDisplay);
+
+            progressDisplay.SetProgressState(new ImportDataProgressState());
+            progressDisplay.UpdateProgress(0);
+
+            var tilesetGuid = _qemscanDataSource.MeasurementGuid;
+
+            using (var cancellationToken = new CancellationTokenSource())
+            {
+                var clearPreviousImportAttemptTask = Task.Run(() => _qemscanMeasurementData.ClearPreviousImportAttempt(dbConnectionFactory, cancellationToken));
+                var qemscanIsdxFileConversionTask = Task.Run(() => _qemscanMeasurementData.ConvertQemscanIsdxFile(compoundProgressDisplay.GetProgressDisplay(1), cancellationToken.Token));
+
+                if (!await _qemscanMeasurementData.InitialiseAndLoadMeasurementProperties(compoundProgressDisplay.GetProgressDisplay(0), cancel, uiManager))
+                {
+                    cancellationToken.Cancel();
+                    return false;
+                }
+
+                await clearPreviousImportAttemptTask;
+
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    return false;
+                }
+
+                if (!_qemscanMeasurementData.CreateOrUpdateTileSetMetadata(dbConnectionFactory, tilesetGuid))
+                {
+                    cancellationToken.Cancel();
+
+                    await Task.WhenAll(qemscanIsdxFileConversionTask);
+                    return false;
+                }
+
+                await Task.WhenAll(new List<Task>
+                {
+                    qemscanIsdxFileConversionTask,
+                    Task.Run(() => _qemscanMeasurementData.ImportMeasurePoints(dbConnectionFactory, compoundProgressDisplay.GetProgressDisplay(2))),
+                    Task.Run(() =>
+                    {
+                        _qemscanMeasurementData.BuildBseImagePyramid(compoundProgressDisplay.GetProgressDisplay(3), cancel);
+                        _qemscanMeasurementData.AddParticleSplitterSettings(dbConnectionFactory, tilesetGuid);
+                        _qemscanMeasurementData.ImportParticles(compoundProgressDisplay.GetProgressDisplay(4));
+                    })
+                }.ToArray());
+
+                _qemscanMeasurementData.SynchronizeTilesetAndIsdxMetadataIfConvertedFromAncientUnsupportedSystems(dbConnectionFactory, tilesetGuid);
+
+                _qemscanMeasurementData.TruncateNxdFileToZeroBytes();
+
+                return true;
+            }
+        }
+    }
+}
