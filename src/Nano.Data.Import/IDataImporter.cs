@@ -1,8 +1,8 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Fei.Applications.NanoMineral.BasicTypes;
-using Fei.Applications.NanoMineral.Database;
-using Fei.Applications.NanoMineral.ProcessingTypes;
+using Rendario.Applications.NanoMineral.BasicTypes;
+using Rendario.Applications.NanoMineral.Database;
+using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace Nano.Data.Import
 {

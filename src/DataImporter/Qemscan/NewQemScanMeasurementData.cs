@@ -12,7 +12,7 @@ namespace Nano.Data.Import.Qemscan
     using System.Threading.Tasks;
     using System.Windows.Forms;
     using global::ClassifiedResult.Interface.Particles;
-    using global::RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
+    using global::Rendario.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
     using global::Rendario.Applications.NanoMineral.BasicTypes;
     using global::Rendario.Applications.NanoMineral.BasicTypes.Classification;
     using global::Rendario.Applications.NanoMineral.BasicTypes.Models;
@@ -248,7 +248,7 @@ namespace Nano.Data.Import.Qemscan
                     var thisSummaryLine = new LineData();
 
                     var result = thisSummaryLine.ParseCsvLine(line);
-                    if (result != LineData.ParseSummaryLineResult.Success)
+                    if (result != LineData.ParseSummaryLineResult.Valid)
                     {
                         if (result == LineData.ParseSummaryLineResult.IncorrectNumberOfColumns)
                         {

@@ -1,5 +1,5 @@
 using System;
-using Fei.Applications.NanoMineral.BasicTypes;
+using Rendario.Applications.NanoMineral.BasicTypes;
 
 namespace Nano.Data.Import.Qemscan
 {

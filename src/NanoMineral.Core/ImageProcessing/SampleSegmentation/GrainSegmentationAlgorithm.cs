@@ -1,0 +1,7 @@
+namespace ImageProcessing.SampleSegmentation
+{
+    public enum GrainSegmentationAlgorithm
+    {
+        Thresholded
+    }
+}

@@ -1,0 +1,10 @@
+namespace ImageProcessing.ParticleProcessing.MLA
+{
+    public enum SplitType
+    {
+        /// <summary>
+        /// Erosion deagglomeration.
+        /// </summary>
+        EDeag
+    }
+}

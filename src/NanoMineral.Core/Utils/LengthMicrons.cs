@@ -1,0 +1,9 @@
+namespace Rendario.Applications.NanoMineral.Utils
+{
+    /// <summary>
+    /// The unit of a length.
+    /// </summary>
+    public sealed class LengthMicrons
+    {
+    }
+}
