@@ -178,6 +178,7 @@ namespace Nano.Data.Import.Qemscan
                     {
                         // Don't need to wait for pending tasks to cancel before exiting, since the pendingProcessingTasks
                         // local object goes out of scope when this method exits.
+                        await Task.WhenAll(pendingProcessingTasks); // the caller may go on with the lines read before this one
                         return new Tuple<SpreadSheetParseStatus, int>(SpreadSheetParseStatus.FileCorrupted, totalLinesRead);
                     }
 
