@@ -26,12 +26,13 @@ namespace Stubs.Host
 
         public bool OpenForReading(string path)
         {
-            return Open(path, true);
+            return Open(path);
         }
 
+        /// <param name="keepExistingData">The stand-in always keeps the file's data.</param>
         public bool OpenAndAppendExistingFile(string path, bool keepExistingData)
         {
-            return Open(path, keepExistingData);
+            return Open(path);
         }
 
         public double BeamVoltageKeV => double.Parse(_values[BeamVoltageKey], CultureInfo.InvariantCulture);
@@ -75,7 +76,7 @@ namespace Stubs.Host
             _changed = false;
         }
 
-        private bool Open(string path, bool keepExistingData)
+        private bool Open(string path)
         {
             try
             {
@@ -97,12 +98,6 @@ namespace Stubs.Host
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidDataException || e is ArgumentException)
             {
                 return false;
-            }
-
-            if (!keepExistingData)
-            {
-                _values = new Dictionary<string, string> { { BeamVoltageKey, _values[BeamVoltageKey] } };
-                _changed = true;
             }
 
             _path = path;

@@ -19,7 +19,7 @@ namespace Rendario.Applications.NanoMineral.Database
     {
         private readonly SqliteConnection _connection;
 
-        public XRayDbContext(SqliteConnection connection)
+        internal XRayDbContext(SqliteConnection connection)
         {
             _connection = connection;
             TileSets = new EntitySet<TileSet>(() => Read("TileSet", ReadTileSet), tileSet => tileSet.Id);
