@@ -516,7 +516,6 @@ namespace Nano.Data.Import.Qemscan
             }
 
             updateQueue.Flush();
-            _sortedPixelPositions = null; // Free the sorted pixel positions
         }
 
         private static int GetPixelCoordinate(double pixelCoordinateMicrons, double minimumMeasurementMicrons, double pixelSizeMicrons)
