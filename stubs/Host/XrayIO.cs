@@ -45,7 +45,7 @@ namespace Stubs.Host
 
         public IEdsSystemCalibration EdsCalibration
         {
-            get => new EdsCalibration(float.IsNaN(MnFwHmKv) ? (double?)null : MnFwHmKv, new LegacyCalibration(ParseDouble(Get(LegacyMnFwhmKey))));
+            get => new EdsCalibration(ParseDouble(Get(MnFwhmKey)), new LegacyCalibration(ParseDouble(Get(LegacyMnFwhmKey))));
             set
             {
                 Set(MnFwhmKey, Format(value.CurrentMnFwhmKv));
