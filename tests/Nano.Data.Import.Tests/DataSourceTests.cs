@@ -28,7 +28,7 @@ namespace Nano.Data.Import.Tests
                 QemScanDataSource.MigrationIsAboutToHappen += countMigration;
                 try
                 {
-                    var dataSource = await Open(export);
+                    var dataSource = await export.Open();
 
                     Assert.Equal(TestExport.MeasurementGuid, dataSource.MeasurementGuid);
                     Assert.Equal(export.DataFolder, dataSource.DataFolder);
@@ -37,7 +37,7 @@ namespace Nano.Data.Import.Tests
                     Assert.True(dataSource.IsImportRequired);
                     Assert.Equal(1, migrations);
 
-                    await Open(export);
+                    await export.Open();
                     Assert.Equal(1, migrations);
                 }
                 finally
@@ -53,11 +53,11 @@ namespace Nano.Data.Import.Tests
             using (var export = new TestExport().WriteXray())
             {
                 export.WriteNxd(export.TwoParticles());
-                await Open(export);
+                await export.Open();
                 StoreTileSet(export.DataFolder);
                 File.WriteAllText(export.NxdFile, string.Empty);
 
-                var dataSource = await Open(export);
+                var dataSource = await export.Open();
 
                 Assert.Equal(TestExport.MeasurementGuid, dataSource.MeasurementGuid);
                 Assert.False(dataSource.IsImportRequired);
@@ -78,7 +78,7 @@ namespace Nano.Data.Import.Tests
                 Directory.CreateDirectory(oldFolder);
                 File.Move(export.WriteXray().XrayFile, Path.Combine(oldFolder, "XrayData.isdx"));
 
-                var dataSource = await Open(export);
+                var dataSource = await export.Open();
 
                 Assert.False(Directory.Exists(oldFolder));
                 Assert.True(File.Exists(Path.Combine(export.DataFolder, "XrayData.isdx")));
@@ -97,7 +97,7 @@ namespace Nano.Data.Import.Tests
                 File.Move(export.WriteXray().XrayFile, Path.Combine(oldFolder, "XrayData.isdx"));
                 StoreTileSet(oldFolder);
 
-                var dataSource = await Open(export);
+                var dataSource = await export.Open();
 
                 Assert.False(Directory.Exists(oldFolder));
                 Assert.True(File.Exists(Path.Combine(export.DataFolder, XRayDbContextFactoryFactory.DatabaseFilename)));
@@ -116,7 +116,7 @@ namespace Nano.Data.Import.Tests
                 Directory.CreateDirectory(resultsFolder);
                 File.WriteAllText(Path.Combine(export.Folder, "XrayData.db"), "maps 3.17");
 
-                await Open(export);
+                await export.Open();
 
                 Assert.False(Directory.Exists(resultsFolder));
                 Assert.False(File.Exists(Path.Combine(export.Folder, "XrayData.db")));
@@ -155,7 +155,7 @@ namespace Nano.Data.Import.Tests
                 Directory.CreateDirectory(export.DataFolder);
                 File.WriteAllText(Path.Combine(export.DataFolder, XRayDbContextFactoryFactory.DatabaseFilename), new string('x', 4096));
 
-                await Assert.ThrowsAnyAsync<DbException>(() => Open(export));
+                await Assert.ThrowsAnyAsync<DbException>(() => export.Open());
             }
         }
 
@@ -172,11 +172,6 @@ namespace Nano.Data.Import.Tests
                     Assert.ThrowsAny<DbException>(() => db.SaveChanges());
                 }
             }
-        }
-
-        private Task<QemScanDataSource> Open(TestExport export)
-        {
-            return QemScanDataSource.CreateAndMigrate(export.NxdFile, _fileSystem, _dbFactories, null);
         }
 
         private void StoreTileSet(string dataFolder)

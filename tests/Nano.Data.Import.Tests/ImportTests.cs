@@ -161,7 +161,7 @@ namespace Nano.Data.Import.Tests
 
         private async Task<bool> Import(TestExport export, IProgressDisplay progress = null, ManualResetEvent cancel = null, IMessageDisplayer messages = null)
         {
-            var dataSource = await QemScanDataSource.CreateAndMigrate(export.NxdFile, _fileSystem, _dbFactories, messages);
+            var dataSource = await export.Open(messages);
             var importer = new NxdQemscanDataImporter(dataSource, new LegacyCalibrationConverter(), new ParticulationRunner(), () => new XrayIO(), _fileSystem);
             return await importer.ImportData(_dbFactories.Create(dataSource.DataFolder), null, progress ?? new RecordingProgressDisplay(),
                 cancel ?? new ManualResetEvent(false), messages ?? new AnsweringMessageDisplayer());

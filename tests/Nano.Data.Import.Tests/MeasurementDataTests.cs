@@ -2,7 +2,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Nano.Data.Import.Qemscan;
 using Rendario.Applications.NanoMineral.BasicTypes;
-using Rendario.Applications.NanoMineral.Database;
 using Stubs.Host;
 using Xunit;
 
@@ -18,7 +17,7 @@ namespace Nano.Data.Import.Tests
             using (var export = new TestExport().WriteXray())
             {
                 export.WriteNxd(export.TwoParticles());
-                var dataSource = await QemScanDataSource.CreateAndMigrate(export.NxdFile, _fileSystem, new XRayDbContextFactoryFactory(), null);
+                var dataSource = await export.Open();
                 var xrayFile = Path.Combine(export.DataFolder, "XrayData.isdx");
                 NxdQemscanDataImporter Check() => new NxdQemscanDataImporter(dataSource, new LegacyCalibrationConverter(), new ParticulationRunner(), () => new XrayIO(), _fileSystem);
 
@@ -78,7 +77,7 @@ namespace Nano.Data.Import.Tests
 
         private async Task<NewQemScanMeasurementData> Open(TestExport export)
         {
-            var dataSource = await QemScanDataSource.CreateAndMigrate(export.NxdFile, _fileSystem, new XRayDbContextFactoryFactory(), null);
+            var dataSource = await export.Open();
             return new NewQemScanMeasurementData(dataSource, () => new XrayIO(), new LegacyCalibrationConverter(), new ParticulationRunner(), _fileSystem);
         }
     }

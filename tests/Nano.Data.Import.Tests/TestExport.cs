@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using Nano.Data.Import.Qemscan;
+using Rendario.Applications.NanoMineral.BasicTypes;
+using Rendario.Applications.NanoMineral.Database;
 
 namespace Nano.Data.Import.Tests
 {
@@ -77,6 +81,14 @@ namespace Nano.Data.Import.Tests
         {
             File.WriteAllText(XrayFile, "BeamVoltageKeV=20\nXrayDetector=" + detector + "\nMnFwhmKeV=" + mnFwhmKeV + "\nLegacyMnFwhmEV=" + legacyMnFwhmEV + "\n");
             return this;
+        }
+
+        /// <summary>
+        /// Opens the export as the application does.
+        /// </summary>
+        public Task<QemScanDataSource> Open(IMessageDisplayer messages = null)
+        {
+            return QemScanDataSource.CreateAndMigrate(NxdFile, new FileSystem(), new XRayDbContextFactoryFactory(), messages);
         }
 
         public void Dispose()
