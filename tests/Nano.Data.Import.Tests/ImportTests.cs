@@ -35,7 +35,7 @@ namespace Nano.Data.Import.Tests
                     Assert.Equal(4 * TestExport.MicronsPerPixel, tileSet.MicronHeight);
                     Assert.Equal(4, tileSet.PixelsXrayed);
                     Assert.Equal(119, tileSet.BackgroundBseThreshold);
-                    Assert.Equal(0.13, tileSet.MnFWHMKeV.Value, 6);
+                    Assert.Equal(0.13, tileSet.MnFWHMKeV.Value);
                     Assert.Equal("XFlash 5010", tileSet.SemConfiguration.XrayDetector);
                     Assert.Equal(4L, Count(db, "MeasuredPoint"));
                     Assert.Equal(8L, Count(db, "QuantifiedElement WHERE AtomicNumber = 26 AND abs(Concentration - 0.7) < 1e-6 OR AtomicNumber = 8"));

@@ -7,7 +7,7 @@ namespace Rendario.Applications.NanoMineral.Database
 {
     /// <summary>
     /// The rows of one table as entities. They are read when first asked for; <see cref="XRayDbContext.SaveChanges"/>
-    /// writes the ones added or changed and deletes the ones removed.
+    /// writes every loaded entity again, changed or not, and deletes the ones removed.
     /// </summary>
     public class EntitySet<T> : IEnumerable<T>
     {

@@ -2,24 +2,24 @@
 CREATE TABLE TileSet (
     Id TEXT PRIMARY KEY,
     XrayDetector TEXT,
-    MacroMicronsPerPixel REAL,
-    MnFWHMKeV REAL,
-    BsePixelSpacingMicrons REAL,
-    BackgroundBseThreshold REAL,
-    BseDwellMicroseconds REAL,
-    EdsDwellMilliseconds REAL,
-    EdsTileSizeMicrons REAL,
-    BseTileSizeMicrons REAL,
+    MacroMicronsPerPixel DOUBLE,
+    MnFWHMKeV DOUBLE,
+    BsePixelSpacingMicrons DOUBLE,
+    BackgroundBseThreshold DOUBLE,
+    BseDwellMicroseconds DOUBLE,
+    EdsDwellMilliseconds DOUBLE,
+    EdsTileSizeMicrons DOUBLE,
+    BseTileSizeMicrons DOUBLE,
     TileSizePixels INTEGER,
-    MicronWidth REAL,
-    MicronHeight REAL,
+    MicronWidth DOUBLE,
+    MicronHeight DOUBLE,
     PixelsXrayed INTEGER,
     MeasurementMode INTEGER,
     AdditionalTags TEXT,
     Description TEXT,
     Sample TEXT,
     Survey TEXT,
-    ElapsedAcquisitionTime REAL,
+    ElapsedAcquisitionTime DOUBLE,
     MeasurementStartTime TEXT,
     SizeFraction TEXT,
     Replicate TEXT);
@@ -56,13 +56,13 @@ CREATE TABLE MeasuredPoint (
     PixelX INTEGER,
     PixelY INTEGER,
     XrayIndex INTEGER,
-    LiveTime REAL,
-    RealTime REAL);
+    LiveTime DOUBLE,
+    RealTime DOUBLE);
 
 CREATE TABLE QuantifiedElement (
     MeasuredPointId INTEGER NOT NULL,
     AtomicNumber INTEGER,
-    Concentration REAL);
+    Concentration DOUBLE);
 
 -- Filled by the classification and particulation that follow an import
 CREATE TABLE ElementalClassification (
