@@ -1,5 +1,6 @@
 // Stand-in for the maker's ISDX x-ray file library. It reads and writes only the file's metadata, kept as
-// "Name=Value" lines (see the README), plain or compressed with GZip as RecompressIsdxFile writes it.
+// "Name=Value" lines (see the README), plain or compressed with GZip as RecompressIsdxFile writes it. A file opened
+// for reading is not written.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,9 +24,11 @@ namespace Stubs.Host
         private string _path;
         private bool _compressed;
         private bool _changed;
+        private bool _readOnly;
 
         public bool OpenForReading(string path)
         {
+            _readOnly = true;
             return Open(path);
         }
 
@@ -61,7 +64,7 @@ namespace Stubs.Host
 
         public void Dispose()
         {
-            if (!_changed)
+            if (!_changed || _readOnly)
             {
                 return;
             }

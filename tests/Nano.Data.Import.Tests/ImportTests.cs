@@ -128,6 +128,29 @@ namespace Nano.Data.Import.Tests
             }
         }
 
+        [Fact]
+        public async Task SynchronizingPutsTheTileSetsMetadataIntoTheXrayFile()
+        {
+            using (var export = new TestExport().WriteXray())
+            {
+                export.WriteNxd(export.TwoParticles());
+                Assert.True(await Import(export));
+                var xrayFile = Path.Combine(export.DataFolder, "XrayData.isdx");
+                File.WriteAllText(xrayFile, "BeamVoltageKeV=20\nXrayDetector=XFlash 5030\n");
+
+                var dataSource = await export.Open();
+                new NewQemScanMeasurementData(dataSource, () => new XrayIO(), new LegacyCalibrationConverter(), new ParticulationRunner(), _fileSystem)
+                    .SynchronizeTilesetAndIsdxMetadataIfConvertedFromAncientUnsupportedSystems(_dbFactories.Create(dataSource.DataFolder), TestExport.MeasurementGuid);
+
+                using (var xrayIo = new XrayIO())
+                {
+                    Assert.True(xrayIo.OpenForReading(xrayFile));
+                    Assert.Equal("XFlash 5010", xrayIo.SemConfiguration.XrayDetector);
+                    Assert.Equal(0.13, xrayIo.MnFwHmKv, 6);
+                }
+            }
+        }
+
         [Theory]
         [InlineData(DialogResult.No, false)]
         [InlineData(DialogResult.Yes, true)]

@@ -75,6 +75,19 @@ namespace Nano.Data.Import.Tests
             }
         }
 
+        [Fact]
+        public async Task ALegacyCalibrationIsConvertedIntoTheXrayFile()
+        {
+            using (var export = new TestExport().WriteXray(mnFwhmKeV: string.Empty, legacyMnFwhmEV: "128"))
+            {
+                export.WriteNxd(export.TwoParticles());
+
+                Assert.Equal(0.128, (await Open(export)).UpdateCalibrationDataFromLegacyQemscanFormat().Item1, 6);
+
+                Assert.Equal(0.128, (await Open(export)).MeasurementCalibrationInfo.CurrentMnFwhmKv.Value, 6);
+            }
+        }
+
         private async Task<NewQemScanMeasurementData> Open(TestExport export)
         {
             var dataSource = await export.Open();

@@ -715,7 +715,7 @@ namespace Nano.Data.Import.Qemscan
 
                 using (var io = _xrayIOFactory.Invoke())
                 {
-                    if (!io.OpenForReading(XrayFileName))
+                    if (!io.OpenAndAppendExistingFile(XrayFileName, true))
                     {
                         throw new IOException("Couldn't open the xray file to update the metadata");
                     }
@@ -740,7 +740,7 @@ namespace Nano.Data.Import.Qemscan
 
             using (var xrayFileIo = _xrayIOFactory.Invoke())
             {
-                if (!xrayFileIo.OpenForReading(XrayFileName))
+                if (!xrayFileIo.OpenAndAppendExistingFile(XrayFileName, true))
                 {
                     throw new IOException("Couldn't open the xray file to update the metadata");
                 }

@@ -3,7 +3,8 @@ using System;
 namespace Rendario.Applications.NanoMineral.BasicTypes.QemScan
 {
     /// <summary>
-    /// Reads and writes the metadata of an x-ray (.isdx) file. Values set reach the file by Dispose.
+    /// Reads and writes the metadata of an x-ray (.isdx) file. Values set after OpenAndAppendExistingFile reach the
+    /// file by Dispose.
     /// </summary>
     public interface IXrayIO : IDisposable
     {
