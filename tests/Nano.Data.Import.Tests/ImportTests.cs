@@ -166,6 +166,13 @@ namespace Nano.Data.Import.Tests
 
                 Assert.Equal(1, messages.MessagesShown);
                 Assert.Equal(!imported, cancel.WaitOne(0));
+                if (imported)
+                {
+                    using (var db = Connect(export))
+                    {
+                        Assert.Equal(119, db.TileSets.Single().BackgroundBseThreshold);
+                    }
+                }
             }
         }
 

@@ -308,13 +308,12 @@ namespace Nano.Data.Import.Qemscan
 
             UpdatePixelPositionsAfterLoadComplete();
             PixelsXrayed = _sortedPixelPositions.Count;
+            _backgroundBseThreshold = CalculateBseThreshold(_sortedPixelPositions);
 
             if (csvParseResult == SpreadSheetParseStatus.FileCorrupted)
             {
                 return new ParseResults { CsvParseResult = SpreadSheetParseStatus.FileCorrupted, TotalLinesRead = totalLinesRead };
             }
-
-            _backgroundBseThreshold = CalculateBseThreshold(_sortedPixelPositions);
 
             // everything is successful
             return new ParseResults { CsvParseResult = SpreadSheetParseStatus.Success, TotalLinesRead = totalLinesRead };
