@@ -176,14 +176,17 @@ namespace Nano.Data.Import.Tests
             }
         }
 
-        [Fact]
-        public async Task ACancelledImportStops()
+        [Theory]
+        [InlineData(-1)] // before the export is read
+        [InlineData(40)] // once it is read, while the points and the BSE pyramid are written
+        public async Task ACancelledImportStops(double cancelAbovePercent)
         {
             using (var export = new TestExport().WriteXray())
             {
                 export.WriteNxd(export.TwoParticles());
+                var cancel = new ManualResetEvent(false);
 
-                Assert.False(await Import(export, cancel: new ManualResetEvent(true)));
+                Assert.False(await Import(export, new RecordingProgressDisplay(cancel, cancelAbovePercent), cancel));
 
                 Assert.NotEqual(0, new FileInfo(export.NxdFile).Length);
             }

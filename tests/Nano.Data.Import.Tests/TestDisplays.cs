@@ -1,15 +1,25 @@
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows.Forms;
 using Rendario.Applications.NanoMineral.BasicTypes;
 
 namespace Nano.Data.Import.Tests
 {
     /// <summary>
-    /// The test's progress display: keeps what it was told.
+    /// The test's progress display: keeps what it was told, and sets the cancel event, when it is given one, once
+    /// the progress passes a percentage.
     /// </summary>
     internal sealed class RecordingProgressDisplay : IProgressDisplay
     {
+        private readonly ManualResetEvent _cancel;
+        private readonly double _cancelAbovePercent;
         private IProgressState _state;
+
+        public RecordingProgressDisplay(ManualResetEvent cancel = null, double cancelAbovePercent = 0)
+        {
+            _cancel = cancel;
+            _cancelAbovePercent = cancelAbovePercent;
+        }
 
         public List<double> Progress { get; } = new List<double>();
 
@@ -22,6 +32,11 @@ namespace Nano.Data.Import.Tests
             lock (Progress)
             {
                 Progress.Add(percentComplete);
+            }
+
+            if (percentComplete > _cancelAbovePercent)
+            {
+                _cancel?.Set();
             }
         }
 

@@ -490,6 +490,11 @@ namespace Nano.Data.Import.Qemscan
             int numQemscanPixelsComplete = 0;
             foreach (var qemscanPointData in _sortedPixelPositions)
             {
+                if (cancel.WaitOne(0))
+                {
+                    return;
+                }
+
                 var pixelX = GetPixelCoordinate(qemscanPointData.StageCoordinates.X,
                     MeasurementProperties.MeasurementBoundsMicrons.X,
                     MeasurementProperties.MicronsPerPixel);

@@ -77,10 +77,20 @@ namespace Nano.Data.Import.Qemscan
                     Task.Run(() =>
                     {
                         _qemscanMeasurementData.BuildBseImagePyramid(compoundProgressDisplay.GetProgressDisplay(3), cancel);
+                        if (cancel.WaitOne(0))
+                        {
+                            return;
+                        }
+
                         _qemscanMeasurementData.AddParticleSplitterSettings(dbConnectionFactory, tilesetGuid);
                         _qemscanMeasurementData.ImportParticles(compoundProgressDisplay.GetProgressDisplay(4));
                     })
                 }.ToArray());
+
+                if (cancel.WaitOne(0))
+                {
+                    return false;
+                }
 
                 _qemscanMeasurementData.SynchronizeTilesetAndIsdxMetadataIfConvertedFromAncientUnsupportedSystems(dbConnectionFactory, tilesetGuid);
 
