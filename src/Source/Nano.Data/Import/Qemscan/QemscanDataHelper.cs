@@ -176,9 +176,8 @@ namespace Nano.Data.Import.Qemscan
                     var line = await streamReader.ReadLineAsync();
                     if (line.Length > 32768)
                     {
-                        // Don't need to wait for pending tasks to cancel before exiting, since the pendingProcessingTasks
-                        // local object goes out of scope when this method exits.
-                        await Task.WhenAll(pendingProcessingTasks); // the caller may go on with the lines read before this one
+                        // Wait for the lines read before this one: the caller may go on with them.
+                        await Task.WhenAll(pendingProcessingTasks);
                         return new Tuple<SpreadSheetParseStatus, int>(SpreadSheetParseStatus.FileCorrupted, totalLinesRead);
                     }
 
