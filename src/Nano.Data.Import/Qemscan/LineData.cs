@@ -116,7 +116,7 @@ namespace Nano.Data.Import.Qemscan
             }
         }
 
-        private static void StoreElements(IList<string> tokens, int startColumn, IEnumerable<int> elementAtomicNumbers, int startElement, IDictionary<int, float> elementList, float maxValidElementNumber)
+        private static void StoreElements(IList<string> tokens, int startColumn, IEnumerable<int> elementAtomicNumbers, int startElement, IDictionary<int, float> elementList, float maxValidElementValue)
         {
             using (CultureScope.SetInvariantCulture())
             {
@@ -139,9 +139,9 @@ namespace Nano.Data.Import.Qemscan
                     {
                         val = 0;
                     }
-                    else if (val > maxValidElementNumber)
+                    else if (val > maxValidElementValue)
                     {
-                        val = maxValidElementNumber;
+                        val = maxValidElementValue;
                     }
                     elementList[index] = val;
                     ++counter;

@@ -84,10 +84,10 @@ namespace Nano.Data.Import.Qemscan
             MaxElementCounts = null;
             MaxElementConcentrations = null;
             PixelsXrayed = -1;
-            _forceSplitQemscanParticlesOnImport = LoadFromAppConfigWhetherToSkipParticleSplittingForImport();
+            _forceSplitQemscanParticlesOnImport = LoadFromAppConfigWhetherToSplitParticlesOnImport();
         }
 
-        private static bool LoadFromAppConfigWhetherToSkipParticleSplittingForImport()
+        private static bool LoadFromAppConfigWhetherToSplitParticlesOnImport()
         {
             bool result;
             return bool.TryParse(
@@ -380,13 +380,13 @@ namespace Nano.Data.Import.Qemscan
         {
             // First, order on the X-ray index so that
             // missing pixels don't suddenly cause the offset position to get larger
-            var whittledPositions = pixelPositions.OrderBy(p => p.XrayIndex).ToList();
+            var orderedPositions = pixelPositions.OrderBy(p => p.XrayIndex).ToList();
 
-            var (minX, maxX) = whittledPositions
+            var (minX, maxX) = orderedPositions
                 .Select(p => p.StageCoordinates.X)
                 .MinMax();
 
-            var (minY, maxY) = whittledPositions
+            var (minY, maxY) = orderedPositions
                 .Select(p => p.StageCoordinates.Y)
                 .MinMax();
 
@@ -397,7 +397,7 @@ namespace Nano.Data.Import.Qemscan
             // If we find one, then we've calculated our microns per pixel
             for (var dist = 1; dist < 20; dist++)
             {
-                foreach (var curPoint in whittledPositions)
+                foreach (var curPoint in orderedPositions)
                 {
                     if (prevPoint != null && curPoint.ParticleId == prevPoint.ParticleId)
                     {
@@ -434,7 +434,7 @@ namespace Nano.Data.Import.Qemscan
                 MeasurementBoundsMicrons = new Rect(minX, minY, maxX - minX, maxY - minY)
             };
 
-            return whittledPositions;
+            return orderedPositions;
         }
 
         public void ConvertQemscanIsdxFile(
@@ -559,15 +559,15 @@ namespace Nano.Data.Import.Qemscan
             var macroMicronsPerPixel = MeasurementProperties.MicronsPerPixel;
             var bseMicronsPerPixel = macroMicronsPerPixel;
             
-            var newCancelledCalibrationData = UpdateCalibrationDataFromLegacyQemscanFormat();
+            var updatedCalibrationData = UpdateCalibrationDataFromLegacyQemscanFormat();
 
-            if (newCancelledCalibrationData == null)
+            if (updatedCalibrationData == null)
             {
                 return false;
             }
 
-            var mnFwhmKeV = newCancelledCalibrationData.Item1;
-            systemConfiguration = newCancelledCalibrationData.Item2;
+            var mnFwhmKeV = updatedCalibrationData.Item1;
+            systemConfiguration = updatedCalibrationData.Item2;
 
             var micronWidthWithoutTiling = MeasurementProperties.ImageSizePixels.Width * macroMicronsPerPixel;
             var micronHeightWithoutTiling = MeasurementProperties.ImageSizePixels.Height * macroMicronsPerPixel;
@@ -672,11 +672,11 @@ namespace Nano.Data.Import.Qemscan
                 .Select(
                     i =>
                     {
-                        var TileX = i % numHorizontalTiles;
-                        var TileY = i / numHorizontalTiles;
+                        var tileX = i % numHorizontalTiles;
+                        var tileY = i / numHorizontalTiles;
 
-                        var tileCoordinate = new Point(TileX, TileY);
-                        var stageCoordinate = new Point(TileX * _tileSizePixels, TileY * _tileSizePixels);
+                        var tileCoordinate = new Point(tileX, tileY);
+                        var stageCoordinate = new Point(tileX * _tileSizePixels, tileY * _tileSizePixels);
 
                         var tile = new Tile(tileCoordinate, stageCoordinate, tileSize);
                         return tile;
@@ -733,13 +733,13 @@ namespace Nano.Data.Import.Qemscan
 
         public void SynchronizeTilesetAndIsdxMetadataIfConvertedFromAncientUnsupportedSystems(IXRayDbContextFactory dbConnectionFactory, Guid tilesetGuid)
         {
-            ISemConfiguration sqlModel;
-            double? mnFWHMKeV;
+            ISemConfiguration tileSetSemConfiguration;
+            double? mnFwhmKeV;
             using (var dbContext = dbConnectionFactory.Connect(DbConnectMode.ReadOnly))
             {
                 var tileset = dbContext.TileSets.Find(tilesetGuid);
-                sqlModel = tileset.SemConfiguration;
-                mnFWHMKeV = tileset.MnFWHMKeV;
+                tileSetSemConfiguration = tileset.SemConfiguration;
+                mnFwhmKeV = tileset.MnFWHMKeV;
             }
 
             using (var xrayFileIo = _xrayIOFactory.Invoke())
@@ -749,16 +749,16 @@ namespace Nano.Data.Import.Qemscan
                     throw new IOException("Couldn't open the xray file to update the metadata");
                 }
 
-                var fileSqlModel = xrayFileIo.SemConfiguration;
-                if (!sqlModel.IsIdenticalTo(fileSqlModel))
+                var fileSemConfiguration = xrayFileIo.SemConfiguration;
+                if (!tileSetSemConfiguration.IsIdenticalTo(fileSemConfiguration))
                 {
-                    xrayFileIo.SemConfiguration = sqlModel;
+                    xrayFileIo.SemConfiguration = tileSetSemConfiguration;
                 }
 
 
-                if (float.IsNaN(xrayFileIo.MnFwHmKv) && mnFWHMKeV.HasValue)
+                if (float.IsNaN(xrayFileIo.MnFwHmKv) && mnFwhmKeV.HasValue)
                 {
-                    xrayFileIo.MnFwHmKv = (float)mnFWHMKeV.Value;
+                    xrayFileIo.MnFwHmKv = (float)mnFwhmKeV.Value;
                 }
             }
         }
@@ -847,7 +847,7 @@ namespace Nano.Data.Import.Qemscan
             progressDisplay.UpdateProgress(100.0);
         }
 
-        public void ClearPreviousImportAttempt(IXRayDbContextFactory dbConnectionFactory, CancellationTokenSource cancellationToken)
+        public void ClearPreviousImportAttempt(IXRayDbContextFactory dbConnectionFactory, CancellationTokenSource cancellationTokenSource)
         {
             using (var dbContext = dbConnectionFactory.Connect(DbConnectMode.ReadWrite))
             {
@@ -859,25 +859,25 @@ namespace Nano.Data.Import.Qemscan
                 using (var transaction = dbContext.DbConnection.BeginTransaction())
                 {
                     dbContext.ExecuteSql(RawSql.DeleteAllElementalClassification);
-                    if (cancellationToken.IsCancellationRequested)
+                    if (cancellationTokenSource.IsCancellationRequested)
                     {
                         transaction.Rollback();
                         return;
                     }
-                    dbContext.ExecuteSql(RawSql.DeletaAllElementHistograms);
-                    if (cancellationToken.IsCancellationRequested)
+                    dbContext.ExecuteSql(RawSql.DeleteAllElementHistograms);
+                    if (cancellationTokenSource.IsCancellationRequested)
                     {
                         transaction.Rollback();
                         return;
                     }
                     dbContext.ExecuteSql(RawSql.DeleteAllMeasuredPointSpatialLookup);
-                    if (cancellationToken.IsCancellationRequested)
+                    if (cancellationTokenSource.IsCancellationRequested)
                     {
                         transaction.Rollback();
                         return;
                     }
                     dbContext.ExecuteSql(RawSql.DeleteAllMeasuredPoints);
-                    if (cancellationToken.IsCancellationRequested)
+                    if (cancellationTokenSource.IsCancellationRequested)
                     {
                         transaction.Rollback();
                         return;
@@ -915,8 +915,8 @@ namespace Nano.Data.Import.Qemscan
                     {
                         UpdateProgress(++i, count, progressDisplay);
                         var measuredPoint = measuredPointAndElements.Item1;
-                        var quatifiedElements = measuredPointAndElements.Item2;
-                        batchWriter.EnqueueData(new[] { measuredPoint }, quatifiedElements);
+                        var quantifiedElements = measuredPointAndElements.Item2;
+                        batchWriter.EnqueueData(new[] { measuredPoint }, quantifiedElements);
 
                         if (i >= batchSize)
                         {

@@ -44,27 +44,27 @@ namespace Nano.Data.Import.Qemscan
 
             var tilesetGuid = _qemscanDataSource.MeasurementGuid;
 
-            using (var cancellationToken = new CancellationTokenSource())
+            using (var cancellationTokenSource = new CancellationTokenSource())
             {
-                var clearPreviousImportAttemptTask = Task.Run(() => _qemscanMeasurementData.ClearPreviousImportAttempt(dbConnectionFactory, cancellationToken));
-                var qemscanIsdxFileConversionTask = Task.Run(() => _qemscanMeasurementData.ConvertQemscanIsdxFile(compoundProgressDisplay.GetProgressDisplay(1), cancellationToken.Token));
+                var clearPreviousImportAttemptTask = Task.Run(() => _qemscanMeasurementData.ClearPreviousImportAttempt(dbConnectionFactory, cancellationTokenSource));
+                var qemscanIsdxFileConversionTask = Task.Run(() => _qemscanMeasurementData.ConvertQemscanIsdxFile(compoundProgressDisplay.GetProgressDisplay(1), cancellationTokenSource.Token));
 
                 if (!await _qemscanMeasurementData.InitialiseAndLoadMeasurementProperties(compoundProgressDisplay.GetProgressDisplay(0), cancel, uiManager))
                 {
-                    cancellationToken.Cancel();
+                    cancellationTokenSource.Cancel();
                     return false;
                 }
 
                 await clearPreviousImportAttemptTask;
 
-                if (cancellationToken.IsCancellationRequested)
+                if (cancellationTokenSource.IsCancellationRequested)
                 {
                     return false;
                 }
 
                 if (!_qemscanMeasurementData.CreateOrUpdateTileSetMetadata(dbConnectionFactory, tilesetGuid))
                 {
-                    cancellationToken.Cancel();
+                    cancellationTokenSource.Cancel();
 
                     await Task.WhenAll(qemscanIsdxFileConversionTask);
                     return false;

@@ -19,7 +19,7 @@ namespace Nano.Data.Import.Qemscan
         private const string DataSubfolderPrefixMaps314toMaps316 = "data";
 
         // The main data folder in maps 3.17. I.e. nxd file is called "measurement.nxd" and the folder is called "results"
-        private const string DataSubfolderPrefixMaps31 = "results";
+        private const string DataSubfolderPrefixMaps317 = "results";
 
         // the pre maps 3.14 xray data file
         private const string XrayDatabaseFilename = "XrayData.isdx";
@@ -95,13 +95,13 @@ namespace Nano.Data.Import.Qemscan
 
         private static void TryConvertingDataFolderStructureFromBeforeMaps318(string nxdFilename, IFileSystem fileSystem)
         {
-            var maps31Folder = GetProcessedSubfolderMaps31(nxdFilename);
+            var maps317Folder = GetProcessedSubfolderMaps317(nxdFilename);
             var preMaps318Folder = GetProcessedSubfolderPreMaps318(nxdFilename);
             var maps318Folder = GetProcessedSubfolder(nxdFilename);
 
-            if (fileSystem.DirectoryExists(maps31Folder))
+            if (fileSystem.DirectoryExists(maps317Folder))
             {
-                fileSystem.DeleteDirectory(maps31Folder, true);
+                fileSystem.DeleteDirectory(maps317Folder, true);
                 var xrayDbFilename = Path.Combine(Path.GetDirectoryName(nxdFilename), XrayDatabase);
                 if (fileSystem.FileExists(xrayDbFilename))
                 {
@@ -312,15 +312,15 @@ namespace Nano.Data.Import.Qemscan
             }
 
             // its compatible with the new loader, simply move and change the extension
-            string newFilenameName = Path.ChangeExtension(filename, newExtension);
-            if (fileSystem.FileExists(newFilenameName))
+            string newFilename = Path.ChangeExtension(filename, newExtension);
+            if (fileSystem.FileExists(newFilename))
             {
                 // xmaps in different directories can convert to the same nxd file, so leave this one as it is
                 return filename;
             }
 
-            fileSystem.MoveFile(filename, newFilenameName);
-            return newFilenameName;
+            fileSystem.MoveFile(filename, newFilename);
+            return newFilename;
         }
 
         public void Initialize()
@@ -337,7 +337,7 @@ namespace Nano.Data.Import.Qemscan
             return Path.Combine(Path.GetDirectoryName(nxdFilename), DataSubfolderPrefixMaps314toMaps316);
         }
 
-        private static string GetProcessedSubfolderMaps31(string nxdFilename)
+        private static string GetProcessedSubfolderMaps317(string nxdFilename)
         {
             return Path.Combine(Path.GetDirectoryName(nxdFilename), Path.GetFileNameWithoutExtension(nxdFilename) + "-results");
         }

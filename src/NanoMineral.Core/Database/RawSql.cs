@@ -4,7 +4,7 @@ namespace Rendario.Applications.NanoMineral.Database
     {
         public const string DeleteAllElementalClassification = "DELETE FROM ElementalClassification";
 
-        public const string DeletaAllElementHistograms = "DELETE FROM ElementHistogram";
+        public const string DeleteAllElementHistograms = "DELETE FROM ElementHistogram";
 
         public const string DeleteAllMeasuredPointSpatialLookup = "DELETE FROM MeasuredPointSpatialLookup";
 
