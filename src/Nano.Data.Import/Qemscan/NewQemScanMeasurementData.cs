@@ -105,7 +105,7 @@ namespace Nano.Data.Import.Qemscan
 
             if (!QemscanDataHelper.ParseHeaders(_measurementDataSource.NxdFileName, _fileSystem))
             {
-                error = string.Format("Error encountered while reading file, the column names are incorrect. Make sure you are opening a measurement exported from QEMSCAN.");
+                error = "Error encountered while reading file, the column names are incorrect. Make sure you are opening a measurement exported from QEMSCAN.";
                 return false;
             }
 
@@ -507,7 +507,7 @@ namespace Nano.Data.Import.Qemscan
 
                 var backScatter = qemscanPointData.Bse;
 
-                ScheduleUpdate(updateQueue, region, backScatter / (double)255);
+                ScheduleUpdate(updateQueue, region, backScatter / 255.0);
 
                 // Tell user what %age complete the render is
                 numQemscanPixelsComplete++;
@@ -549,7 +549,7 @@ namespace Nano.Data.Import.Qemscan
 
         public bool CreateOrUpdateTileSetMetadata(IXRayDbContextFactory dbConnectionFactory, Guid tilesetGuid)
         {
-            var systemConfiguration = (ISemConfiguration)new SystemConfiguration(MeasurementSemConfiguration);
+            ISemConfiguration systemConfiguration = new SystemConfiguration(MeasurementSemConfiguration);
 
             if (!AllowedQemscanEdsVendors.Any(vendor => systemConfiguration.XrayDetectorEquals(vendor)) && !ThermofisherDomain.IsThermofisherDomain)
             {
@@ -663,9 +663,9 @@ namespace Nano.Data.Import.Qemscan
         {
             var tileSize = new Size(_tileSizePixels, _tileSizePixels);
 
-            var numHorizontalTiles = (int)Math.Ceiling(imageSizePixels.Width / 1024.0);
-            var numVerticalTiles = (int)Math.Ceiling(imageSizePixels.Height / 1024.0);
-            var numTiles = (numVerticalTiles) * numHorizontalTiles;
+            var numHorizontalTiles = (int)Math.Ceiling(imageSizePixels.Width / (double)_tileSizePixels);
+            var numVerticalTiles = (int)Math.Ceiling(imageSizePixels.Height / (double)_tileSizePixels);
+            var numTiles = numVerticalTiles * numHorizontalTiles;
 
             var stitchedDownTiles =
                 Enumerable.Range(0, numTiles)
@@ -678,8 +678,7 @@ namespace Nano.Data.Import.Qemscan
                         var tileCoordinate = new Point(tileX, tileY);
                         var stageCoordinate = new Point(tileX * _tileSizePixels, tileY * _tileSizePixels);
 
-                        var tile = new Tile(tileCoordinate, stageCoordinate, tileSize);
-                        return tile;
+                        return new Tile(tileCoordinate, stageCoordinate, tileSize);
                     })
                 .ToArray()
                 .ToDictionary(
@@ -696,9 +695,8 @@ namespace Nano.Data.Import.Qemscan
             var mineralCalibrationAndSemCal = MeasurementCalibrationInfo;
             var systemConfiguration = MeasurementSemConfiguration;
 
-            double mnFwhmKeV;
             // New 3.16 ISDX format saves the KV depending on the type of detector employed.
-            var maybeMnFwhmKeV = null == mineralCalibrationAndSemCal.CurrentMnFwhmKv ? double.NaN : mineralCalibrationAndSemCal.CurrentMnFwhmKv.GetValueOrDefault();
+            var maybeMnFwhmKeV = mineralCalibrationAndSemCal.CurrentMnFwhmKv ?? double.NaN;
 
             if (mineralCalibrationAndSemCal.CurrentMnFwhmKv == null)
             {
@@ -727,8 +725,7 @@ namespace Nano.Data.Import.Qemscan
                 }
 
             }
-            mnFwhmKeV = maybeMnFwhmKeV;
-            return Tuple.Create(mnFwhmKeV, systemConfiguration);
+            return Tuple.Create(maybeMnFwhmKeV, systemConfiguration);
         }
 
         public void SynchronizeTilesetAndIsdxMetadataIfConvertedFromAncientUnsupportedSystems(IXRayDbContextFactory dbConnectionFactory, Guid tilesetGuid)
@@ -770,7 +767,7 @@ namespace Nano.Data.Import.Qemscan
 
         private long GetOffset(int tileX, int tileY, int pixelX, int pixelY)
         {
-            var tilesPerLine = (long)Math.Ceiling(MeasurementProperties.ImageSizePixels.Width / 1024.0);
+            var tilesPerLine = (long)Math.Ceiling(MeasurementProperties.ImageSizePixels.Width / (double)_tileSizePixels);
             var tileOffsetInBytes = (tileY * tilesPerLine + tileX) * _tileSizePixels * _tileSizePixels;
             var pixelOffsetInTile = pixelY * _tileSizePixels + pixelX;
             return tileOffsetInBytes + pixelOffsetInTile;
@@ -983,7 +980,7 @@ namespace Nano.Data.Import.Qemscan
                 ParticleSplitterSettings = new ParticleSplitterSettings(
                     bseBackgroundThreshold,
                     micronsPerPixel,
-                    StronglyTypedDouble<LengthMicrons>.Create(((StronglyTypedDouble<MicronsPerPixel>)micronsPerPixel).Value))
+                    StronglyTypedDouble<LengthMicrons>.Create(micronsPerPixel.Value))
                 {
                     MlaSplitSettings = new MlaSplitterSettings
                     {
@@ -996,7 +993,7 @@ namespace Nano.Data.Import.Qemscan
                 GrainSegmentationSettings = new GrainSegmentationSettings
                 {
                     BackgroundThreshold = bseBackgroundThreshold,
-                    BsePixelSizeInMicrons = ((StronglyTypedDouble<MicronsPerPixel>)micronsPerPixel).Value,
+                    BsePixelSizeInMicrons = micronsPerPixel.Value,
                     AdvancedSettings = new GrainSegmentationSettings.AdvancedGrainSegmentationSettings()
                 }
             };

@@ -4,7 +4,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.QemScan;
 using Rendario.Applications.NanoMineral.Database;
 using Rendario.Applications.NanoMineral.ProcessingTypes;
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -66,12 +65,11 @@ namespace Nano.Data.Import.Qemscan
                 {
                     cancellationTokenSource.Cancel();
 
-                    await Task.WhenAll(qemscanIsdxFileConversionTask);
+                    await qemscanIsdxFileConversionTask;
                     return false;
                 }
 
-                await Task.WhenAll(new List<Task>
-                {
+                await Task.WhenAll(
                     qemscanIsdxFileConversionTask,
                     Task.Run(() => _qemscanMeasurementData.ImportMeasurePoints(dbConnectionFactory, compoundProgressDisplay.GetProgressDisplay(2))),
                     Task.Run(() =>
@@ -84,8 +82,7 @@ namespace Nano.Data.Import.Qemscan
 
                         _qemscanMeasurementData.AddParticleSplitterSettings(dbConnectionFactory, tilesetGuid);
                         _qemscanMeasurementData.ImportParticles(compoundProgressDisplay.GetProgressDisplay(4));
-                    })
-                }.ToArray());
+                    }));
 
                 if (cancel.WaitOne(0))
                 {

@@ -37,7 +37,6 @@ namespace Nano.Data.Import.Qemscan
                 1); // Only read the first line.
             task.Wait();
 
-            var totalLinesRead = task.Result.Item2;
             if (!csvLineParsed)
             {
                 xrayFilename = null;
