@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Nano.Data.Import.Qemscan;
 using Rendario.Applications.NanoMineral.BasicTypes;
@@ -93,7 +94,19 @@ namespace Nano.Data.Import.Tests
 
         public void Dispose()
         {
-            Directory.Delete(Folder, true);
+            // A cancelled import returns before the x-ray file's conversion, which it cancels, has stopped writing.
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    Directory.Delete(Folder, true);
+                    return;
+                }
+                catch (IOException) when (attempt < 50)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
     }
 }
